@@ -61,15 +61,9 @@ namespace SyncDB.Properties
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to &lt;connectionStrings&gt;
-        ///  &lt;add name=&quot;Default&quot;
-        ///       connectionString=&quot;Data Source=SERVER_NAME;Initial Catalog=YOUR_DB_NAME;Persist Security Info=True;User Id=sa;Password=MyPassword; Min Pool Size=10;Max Pool Size=500;&quot;
-        ///       providerName=&quot;System.Data.SqlClient&quot;
-        ///       disableSessionExpire=&quot;false&quot;    /&gt;
-        ///  &lt;add name=&quot;SQLConnection&quot;
-        ///       connectionString=&quot;Server=SERVER_NAME;Database=YOUR_DB_NAME;User=sa;Password=MyPassword;pooling=true;min pool size=3;max pool size=15;connection lifetime=58000&quot; /&gt;
-        ///  &lt;add name=&quot;MySQLConnection&quot; providerName=&quot;MySql.Data.MySqlClient&quot;
-        ///       connectionString=&quot;Server=myServer;Database=YOUR_DB_NAME;user=YOUR_USER;password=YOUR_PASSWORD;MinimumPoolSize=10;MaximumPool [rest of string was truncated]&quot;;.
+        ///   Looks up a localized string similar to #one NAME=CONNECTION STRING line per source database; a Database Sync element names one in &quot;Connection string name&quot;
+        ///Default=Server=SERVER_NAME;Database=YOUR_DB_NAME;User Id=YOUR_USER;Password=YOUR_PASSWORD
+        ///.
         /// </summary>
         internal static string connectionstrings
         {
@@ -81,17 +75,15 @@ namespace SyncDB.Properties
 
         /// <summary>
         ///   Looks up a localized string similar to ############## GENERAL CONFIGURATION ##############
-        ///#indicates which database engine is being used
-        ///#possibles values: &quot;MYSQL&quot; (MYSQL/MARIADB) &quot;MSSQL&quot; (SQLSERVER)
-        ///DB_SQL_ENGINE=
+        ///#database engine of the model repository; &quot;SQLSERVER&quot; is the only engine opened
+        ///DB_SQL_ENGINE=SQLSERVER
         ///
-        ///#shows the name of the database connection to find in connection.config file
-        ///#default configuration is already provided but it means you must match the db configuration after installation
-        ///DB_CONNECTION_STRING=Default
+        ///#connection string of the model repository database
+        ///DB_CONNECTION_STRING=Server=SERVER_NAME;Database=YOUR_DB_NAME;User Id=YOUR_USER;Password=YOUR_PASSWORD
         ///
-        /////indicates which is the name of the operation mode
-        /////possibles values: &quot;CSV&quot;, &quot;RabbitMQ&quot; or &quot;Mixed&quot;
-        ///OPER [rest of string was truncated]&quot;;.
+        ///#operation mode: &quot;CSV&quot; writes CSV files, any other value (&quot;RabbitMQ&quot;) publishes to the hub
+        ///OPERATION_MODE=RabbitMQ
+        /// [rest of string was truncated]&quot;;.
         /// </summary>
         internal static string syncdb
         {
