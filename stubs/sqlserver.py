@@ -13,6 +13,8 @@ import socketserver
 import sqlite3
 import struct
 import sys
+import threading
+import time
 
 COLLATION = bytes([0x09, 0x04, 0xD0, 0x00, 0x34])
 PACKET = 4096
@@ -230,7 +232,15 @@ class Server(socketserver.ThreadingTCPServer):
     allow_reuse_address = True
 
 
+def watch(parent):
+    """Ends the stand-in once the program that started it has gone."""
+    while os.getppid() == parent:
+        time.sleep(1)
+    os._exit(0)
+
+
 if __name__ == '__main__':
+    threading.Thread(target=watch, args=(os.getppid(),), daemon=True).start()
     server = Server(('127.0.0.1', int(sys.argv[1])), Session)
     server.folder = sys.argv[2]
     os.makedirs(server.folder, exist_ok=True)

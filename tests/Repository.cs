@@ -23,8 +23,8 @@ namespace SyncDB.Tests
             listener.Stop();
             var script = Path.GetFullPath(Path.Combine(Helpers.Dir, "..", "..", "..", "..", "stubs", "sqlserver.py"));
             var data = Path.Combine(Path.GetTempPath(), "syncdb-tds-" + Guid.NewGuid());
-            var server = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" " + free + " \"" + data + "\"") { UseShellExecute = false });
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => server.Kill();
+            // The stand-in ends by itself when the test run that started it has gone.
+            Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" " + free + " \"" + data + "\"") { UseShellExecute = false });
             for (var i = 0; i < 100; i++)
             {
                 try { new TcpClient("127.0.0.1", free).Close(); break; }
