@@ -112,26 +112,14 @@ def rpc_parameters(reader):
         name = reader.text(reader.unpack('<B'))
         reader.unpack('<B')
         kind = reader.unpack('<B')
-        if kind in (0x26, 0x6D, 0x68):
+        if kind == 0x26:
             reader.unpack('<B')
             size = reader.unpack('<B')
-            raw = reader.take(size)
-            value = None if size == 0 else struct.unpack({0x26: {1: '<b', 2: '<h', 4: '<i', 8: '<q'}, 0x6D: {4: '<f', 8: '<d'}, 0x68: {1: '<?'}}[kind][size], raw)[0]
+            value = None if size == 0 else struct.unpack({1: '<b', 2: '<h', 4: '<i', 8: '<q'}[size], reader.take(size))[0]
         elif kind == 0xE7:
-            max_length = reader.unpack('<H')
-            reader.take(5)
-            if max_length == 0xFFFF:
-                total = reader.unpack('<Q')
-                value = None if total == 0xFFFFFFFFFFFFFFFF else b''
-                while value is not None:
-                    chunk = reader.unpack('<I')
-                    if chunk == 0:
-                        break
-                    value += reader.take(chunk)
-                value = None if value is None else value.decode('utf-16-le')
-            else:
-                size = reader.unpack('<H')
-                value = None if size == 0xFFFF else reader.take(size).decode('utf-16-le')
+            reader.take(7)
+            size = reader.unpack('<H')
+            value = None if size == 0xFFFF else reader.take(size).decode('utf-16-le')
         else:
             raise ValueError('parameter type 0x%02X is not served' % kind)
         values.append((name, value))

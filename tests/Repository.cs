@@ -38,18 +38,10 @@ namespace SyncDB.Tests
             return "Server=127.0.0.1," + port + ";Database=" + database + ";User Id=sa;Password=stand-in;";
         }
 
-        public static void Execute(string database, string sql, params object[] values)
-        {
-            using (var connection = new SqlConnection(ConnectionString(database)))
-            {
-                connection.Open();
-                var command = new SqlCommand(sql, connection);
-                for (var i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
-                command.ExecuteNonQuery();
-            }
-        }
-
-        public static object Scalar(string database, string sql, params object[] values)
+        /// <summary>
+        /// Runs one statement with its values as @p0, @p1, ... and returns its first value, if any.
+        /// </summary>
+        public static object Execute(string database, string sql, params object[] values)
         {
             using (var connection = new SqlConnection(ConnectionString(database)))
             {
@@ -131,7 +123,7 @@ namespace SyncDB.Tests
 
         public string LastReadAt()
         {
-            return (string)Tds.Scalar(Name, "SELECT Value FROM t_objectproperties WHERE Object_ID = @p0 AND Property = 'Last read at'", Element);
+            return (string)Tds.Execute(Name, "SELECT Value FROM t_objectproperties WHERE Object_ID = @p0 AND Property = 'Last read at'", Element);
         }
 
         public Parts Service(params string[] settings)
