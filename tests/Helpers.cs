@@ -12,8 +12,7 @@ using Xunit;
 namespace SyncDB.Tests
 {
     /// <summary>
-    /// Writes the settings files beside the test assembly, where ConfigManager reads them, and
-    /// builds the service parts as SyncDBService.OnStart does.
+    /// Writes the settings files beside the test assembly, where ConfigManager reads them.
     /// </summary>
     internal static class Helpers
     {
@@ -25,9 +24,7 @@ namespace SyncDB.Tests
             var settings = new Dictionary<string, string>
             {
                 ["DB_SQL_ENGINE"] = "SQLSERVER",
-                ["DB_CONNECTION_STRING"] = "Server=SERVER_NAME;Database=YOUR_DB_NAME",
                 ["OPERATION_MODE"] = "RabbitMQ",
-                ["CSV_GENERATION_FOLDER"] = Path.Combine(Dir, "csv"),
                 ["MQ_AUTH_TYPE"] = "LOCAL",
                 ["MQ_USERNAME"] = "guest",
                 ["MQ_PASSWORD"] = "guest",
@@ -36,7 +33,6 @@ namespace SyncDB.Tests
                 ["MQ_PORT"] = "5672",
                 ["DELETE_OLDER_THAN_DAYS"] = "30",
                 ["LOGGER_LEVEL"] = "DEBUG",
-                ["DELTA_TIMER_IN_MIN"] = "5",
             };
             foreach (var o in overrides)
             {
