@@ -46,10 +46,19 @@ namespace SyncDB
             // Stopping first keeps a slow sync from overlapping the next Elapsed event, since
             // System.Timers raises events on pool threads.
             timerMain.Stop();
-            sDB.GetElementsToSync(dbm);
-            // The interval is recomputed on every run because the next target depends on the
-            // current clock time.
-            timerMain.Interval = TimeExec();
+            // The catch makes sure the timer is restarted even when the pass or TimeExec fails;
+            // the interval then stays as it was.
+            try
+            {
+                sDB.GetElementsToSync(dbm);
+                // The interval is recomputed on every run because the next target depends on the
+                // current clock time.
+                timerMain.Interval = TimeExec();
+            }
+            catch (Exception ex)
+            {
+                cm.logger.log("ERROR", "When main timer elapsed: " + ex.Message + " | " + ex.StackTrace, 0);
+            }
             timerMain.Start();
         }
 
@@ -199,6 +208,8 @@ namespace SyncDB
             else
             {
                 cm.logger.log("ERROR", "TimeExec: DELTA_TIMER_IN_MIN value is empty in .config file setup", 0);
+                // Without the minute the next pass is an hour from now.
+                target = target.AddHours(1);
             }
             double delta = (target.Subtract(now)).TotalMilliseconds;
 

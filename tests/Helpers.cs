@@ -40,10 +40,8 @@ namespace SyncDB.Tests
                 settings[kv[0]] = kv[1];
             }
             // Windows always has a desktop, where ConfigManager reports a settings line it cannot
-            // read; a reader it left open on such a line is let go before the file is rewritten.
+            // read.
             Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
             Directory.CreateDirectory(Logs);
             Directory.CreateDirectory(Path.Combine(Dir, "tmp"));
             File.WriteAllLines(Path.Combine(Dir, "syncdb.config"), settings.Select(kv => kv.Key + "=" + kv.Value));

@@ -128,8 +128,10 @@ namespace SyncDB.Tests
 
         public Parts Service(params string[] settings)
         {
+            // A small pool of the model repository's connections runs dry within a few passes
+            // where a connection is not given back.
             var parts = new Parts(Helpers.Config("source=" + Tds.ConnectionString(Source),
-                new[] { "DB_CONNECTION_STRING=" + Tds.ConnectionString(Name) }.Concat(settings).ToArray()));
+                new[] { "DB_CONNECTION_STRING=" + Tds.ConnectionString(Name) + "Max Pool Size=3;Connect Timeout=2;" }.Concat(settings).ToArray()));
             // The licence check stays in force in the service; the tests begin behind it.
             parts.cm.LICENSED = true;
             return parts;

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using SyncDB.core;
 using Xunit;
 
@@ -20,6 +22,23 @@ namespace SyncDB.Tests
             Assert.Contains("ConfigManager Singleton created", log);
             Assert.Contains("DBSYNC.key", log);
             Assert.DoesNotContain("RabbitManager Singleton created", log);
+        }
+
+        [Fact]
+        public void MainTimerRunsAgainAfterAFailingPass()
+        {
+            // A minute past 59 makes TimeExec throw once the pass is over.
+            var cm = Helpers.Config("", "DELTA_TIMER_IN_MIN=75");
+            RabbitManager rbMQ = null;
+            var timer = new System.Timers.Timer(3600000);
+            var service = new SyncDBService();
+            foreach (var field in new Dictionary<string, object> { ["cm"] = cm, ["dbm"] = new DatabaseManager(cm), ["sDB"] = new core.SyncDB(ref cm, ref rbMQ, null, null), ["timerMain"] = timer })
+                typeof(SyncDBService).GetField(field.Key, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, field.Value);
+
+            typeof(SyncDBService).GetMethod("TimerMain", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { null, null });
+
+            Assert.True(timer.Enabled);
+            timer.Dispose();
         }
 
         [Fact]

@@ -10,7 +10,9 @@ namespace SyncDB.Tests
 {
     public class SyncTests
     {
-        private static readonly string Hour = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 0, 0).ToString("dd/MM/yyyy HH:mm:ss");
+        private static readonly DateTime Now = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 0, 0);
+        private static readonly string Hour = Now.ToString("dd/MM/yyyy HH:mm:ss");
+        private static readonly string Yesterday = Now.AddDays(-1).ToString("dd/MM/yyyy HH:mm:ss");
 
         private static List<Element> Published(Hub hub, Parts parts)
         {
@@ -24,7 +26,9 @@ namespace SyncDB.Tests
         [Fact]
         public void SyncWritesCsvAndStampsLastRead()
         {
-            var repository = new Repository("SELECT code, title FROM items ORDER BY code");
+            // Due two hours ago, in an hour that was missed: the pass catches it up.
+            var repository = new Repository("SELECT code, title FROM items ORDER BY code",
+                "Last read at=" + Now.AddHours(-3).ToString("dd/MM/yyyy HH:mm:ss"));
             repository.Attribute("code", "Name");
             repository.Tag("title", "Title", "Is primary key=True");
             var folder = Path.Combine(Helpers.Dir, "csv", repository.Name);
@@ -42,6 +46,11 @@ namespace SyncDB.Tests
         public void SyncPublishesElementsToHub()
         {
             var repository = new Repository("SELECT code, title, area, zone FROM items ORDER BY code");
+            // An element read before it (the stand-in reads rows in rowid order) with a bad start
+            // time is passed over, not the whole pass.
+            var broken = repository.Add("Broken", "Database Sync", 0, "Is active=True", "Read data only after=25:00",
+                "Synchronize every=1", "Synchronize units=Hours", "Last read at=");
+            Tds.Execute(repository.Name, "UPDATE t_object SET rowid = 0 WHERE Object_ID = @p0", broken);
             repository.Tag("zone", "Zone", "Defines hierarchical folder at level=2");
             repository.Attribute("code", "Name", "Is primary key=True");
             repository.Attribute("area", "Alias", "Defines hierarchical folder at level=1");
@@ -98,8 +107,9 @@ namespace SyncDB.Tests
         [InlineData("unlicensed")]
         public void ElementThatCannotSyncSendsAndStampsNothing(string fault)
         {
+            // Not due: read yesterday at this hour, to be read again in three days.
             var repository = new Repository(fault == "failing query" ? "SELECT code FROM missing_table" : "SELECT code, area FROM items",
-                fault == "not due" ? "Read data only after=" + (DateTime.Now.Hour + 1) % 24 + ":00" : "Is active=True");
+                fault == "not due" ? new[] { "Last read at=" + Yesterday, "Synchronize units=Days", "Synchronize every=3" } : new string[0]);
             repository.Attribute(fault == "unknown column" ? "nothing" : "code", "Name", "Defines hierarchical folder at level=1");
             repository.Attribute("area", "Alias", fault == "folder level twice" ? "Defines hierarchical folder at level=1" : "Prefix=");
             Helpers.Config();
@@ -109,12 +119,15 @@ namespace SyncDB.Tests
             using (var hub = new Hub(parts.cm))
             {
                 parts.cm.LICENSED = fault != "unlicensed";
-                parts.sDB.GetElementsToSync(parts.dbm);
+                // Each pass gives its connections back, so the next passes still get one.
+                for (var pass = 0; pass < 3; pass++)
+                    parts.sDB.GetElementsToSync(parts.dbm);
                 Assert.Empty(Published(hub, parts));
             }
 
-            Assert.Equal("", repository.LastReadAt());
+            Assert.Equal(fault == "not due" ? Yesterday : "", repository.LastReadAt());
             var log = File.ReadAllText(Helpers.TodayLog());
+            Assert.DoesNotContain("Can not open connection", log);
             Assert.Contains(new Dictionary<string, string>
             {
                 ["not due"] = "there are not elements with read data only or valid syncronize values",

@@ -22,11 +22,11 @@ namespace SyncDB.core
 		/// </summary>
 		public string CSVPath(Dictionary<string, String> mainAttributes,int numberCSV) {
 
-            // Without "::" the whole stereotype lands in index 2; with "::" Split(':') yields an
-            // empty entry at index 1, so index 2 is the stereotype.
+            // Without "::" the whole stereotype lands in index 2, the last; with "::" Split(':')
+            // yields an empty entry between parts, so the last entry is the stereotype.
             string[] packageNames = GetProfileAndStereotype(mainAttributes["stereotype"]);
 
-            string stereotype =  packageNames[2];
+            string stereotype =  packageNames[packageNames.Length - 1];
 
             string pathExtension = "\\" + stereotype + numberCSV + ".csv";
 
@@ -178,7 +178,7 @@ namespace SyncDB.core
         /// splits the stereotype separately taken as a string from the model into profile package and actual stereotype
         /// </summary>
         /// <param name="profileStereotype"></param>
-        /// <returns>the parts split at ':'; index 2 holds the stereotype</returns>
+        /// <returns>the parts split at ':'; the last entry holds the stereotype</returns>
         private string[] GetProfileAndStereotype(string profileStereotype)
         {
             string[] packageProfileAndStereotyoe = new string[3];

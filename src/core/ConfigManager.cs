@@ -88,16 +88,17 @@ namespace SyncDB.core
             try
             {
                 string line;
-                StreamReader srConfigFile = new StreamReader(@file);
-
-                line = srConfigFile.ReadLine();
-                while (line != null)
+                using (StreamReader srConfigFile = new StreamReader(@file))
                 {
-                    line = line.Trim();
-                    ProcessLine(line, select);
                     line = srConfigFile.ReadLine();
+                    while (line != null)
+                    {
+                        line = line.Trim();
+                        ProcessLine(line, select);
+                        line = srConfigFile.ReadLine();
+                    }
+                    srConfigFile.Close();
                 }
-                srConfigFile.Close();
             }
             catch (Exception ex)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Data.SqlClient;
 
 namespace SyncDB.core
@@ -57,16 +58,17 @@ namespace SyncDB.core
 
         /// <summary>
         /// The reader is returned open; the caller owns it and must dispose it before issuing
-        /// another command on the same connection.
+        /// another command on the same connection. With CommandBehavior.CloseConnection, closing
+        /// the reader closes the connection too.
         /// </summary>
-        public SqlDataReader ExecuteQuery(SqlConnection connection, String sql)
+        public SqlDataReader ExecuteQuery(SqlConnection connection, String sql, CommandBehavior behavior = CommandBehavior.Default)
         {
 
             SqlCommand command = new SqlCommand(sql, connection);
             command.CommandTimeout = 60;
             try
             {
-                SqlDataReader reader = command.ExecuteReader();
+                SqlDataReader reader = command.ExecuteReader(behavior);
                 cm.logger.log("DEBUG", "DatabaseManager Query database successful", 0);
 
                 return reader;

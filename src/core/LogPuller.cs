@@ -28,7 +28,7 @@ namespace SyncDB.core
             string destinationZipDir = cm.INSTALLATION_PATH + "\\tmp\\" + zipFileName;
 
             // The zip is sent as an uppercase hex string with no dashes, so a 3-byte zip becomes
-            // "504B03". If zipping fails, the null result makes BitConverter throw here.
+            // "504B03". If zipping fails, its exception leaves here and nothing is sent.
             string zipBinContent = BitConverter.ToString(ZipPreparationDB(zipToProcessPath, destinationZipDir)).Replace("-", "");
 
 
@@ -68,7 +68,7 @@ namespace SyncDB.core
             catch (Exception ex)
             {
                 cm.logger.log("ERROR", "Exception-ZipPreparationDB: " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]", 0);
-                return null;
+                throw;
             }
 
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
@@ -126,7 +127,7 @@ namespace SyncDB.core
                         if (!Regex.IsMatch(timereader, reghhmm))
                         {
                             cm.logger.log("ERROR", " 'Read data only': " + timereader + "is not valid format", 0);
-                            break;
+                            continue;
                         }
 
                         lstObjectsids.Add(ea_guid);
@@ -189,12 +190,12 @@ namespace SyncDB.core
                         }
                     }
 
-                    // Only the hour of the due time is compared with the current hour, not its
-                    // date. An element that has never run fires during the hour of its "Read data
-                    // only after" time. Once run, it fires when the due hour equals the current
-                    // hour and today's start time has passed. For example, with a last read at
-                    // 10:00 and 3 Hours, it fires in the 13:00 hour.
-                    if ((reader <= now && result.Hour == now.Hour) || (lstLastRead[i] == "" && reader.Hour == now.Hour))
+                    // An element fires once its due time has come and today's start time has
+                    // passed, so a due time missed while the service was down is caught up. An
+                    // element that has never run also fires during the hour of its "Read data
+                    // only after" time. For example, with a last read at 10:00 and 3 Hours, it
+                    // fires in the 13:00 hour or the first pass after it.
+                    if ((reader <= now && result <= now) || (lstLastRead[i] == "" && reader.Hour == now.Hour))
                         {
                             if (SyncInstance(lstObjectsids[i], dbm))
                             {
@@ -213,19 +214,18 @@ namespace SyncDB.core
                         {
                             cm.logger.log("INFO", "there are not elements with read data only or valid syncronize values. Waiting for valid items", 0);
                         }
-                    // The shared model connection is closed only when every listed element has
-                    // synced in this pass.
-                    if (objectNumber == lstObjectsids.Count)
-                    {
-                        dbm.CloseConnection(connection);
-                        cm.logger.log("DEBUG", "Close connection to SetExecutionTime", 0);
-                    }              
                 }
 
             }
             catch (Exception e)
             {
                 cm.logger.log("ERROR", "ExecuteInstancesToSync-Exception: " + e.StackTrace, 0);
+            }
+            finally
+            {
+                // The shared model connection is closed when the pass ends, whatever its outcome.
+                dbm.CloseConnection(connection);
+                cm.logger.log("DEBUG", "Close connection to SetExecutionTime", 0);
             }
         }
 
@@ -304,6 +304,8 @@ namespace SyncDB.core
                     else
                     {
                         cm.logger.log("ERROR", "SyncInstance: Can't create an element until Database Sync element is well configured", 0);
+                        // Closing the remote reader closes its connection too.
+                        results?.Close();
 
                     }
 
@@ -332,6 +334,7 @@ namespace SyncDB.core
             // Quotes in the date and guid are doubled before they go inside the SQL literals.
             string query = "UPDATE t_objectproperties SET t_objectproperties.Value = '" + EscapeLiteral(strDate) + "' FROM t_objectproperties, t_object WHERE t_object.ea_guid ='" + EscapeLiteral(ea_guid) + "' AND t_objectproperties.Property = 'Last read at' AND t_object.Object_ID = t_objectproperties.Object_ID";
             dbm.ExecuteUpdate(conMySql, query);
+            dbm.CloseConnection(conMySql);
             cm.logger.log("DEBUG", "SetExecutionTime set new Last read at: " + executeDate.ToString() + " to element:" + ea_guid, 0);
         }
 
@@ -508,15 +511,15 @@ namespace SyncDB.core
         }
 
         /// <summary>
-        /// The returned reader keeps its remote connection open. CreateElements reads it to the end
-        /// and then closes it.
+        /// The returned reader keeps its remote connection open until the reader is closed, which
+        /// closes the connection too. CreateElements reads it to the end and then closes it.
         /// </summary>
         private SqlDataReader ExecuteRemoteSQL(Dictionary<string, string> attributesList, DatabaseManager dbm)
         {
             cm.logger.log("DEBUG", "start ExecuteRemoteSQL", 0);
             try
             {
-                if ((attributesList["sql_engine"] != null || attributesList["sql_engine"] != "") || (attributesList["sql_query"] != null || attributesList["sql_query"] != "") || attributesList.ContainsKey("conn_str_name")){
+                if (!String.IsNullOrEmpty(attributesList["sql_engine"]) && !String.IsNullOrEmpty(attributesList["sql_query"]) && attributesList.ContainsKey("conn_str_name")){
                     string engine = attributesList["sql_engine"];
 
                     // The connection string is looked up by name in the configured CONNECTIONS. An
@@ -528,7 +531,7 @@ namespace SyncDB.core
                     SqlConnection conMySql = dbm.GetDatabaseConnection(engine, connectionString);
                     cm.logger.log("DEBUG", "Database " + engine + " configured successfully", 0);
 
-                    SqlDataReader exResults = dbm.ExecuteQuery(conMySql, query);
+                    SqlDataReader exResults = dbm.ExecuteQuery(conMySql, query, CommandBehavior.CloseConnection);
 
                     return exResults;
                 }
@@ -1000,6 +1003,7 @@ namespace SyncDB.core
             {
                 cm.logger.log("ERROR", "getObjectTagValues exception: " + e.StackTrace, 0);
             }
+            dbm.CloseConnection(connection);
             return attributesList;
         }
     }
