@@ -104,7 +104,6 @@ namespace SyncDB.core
                 List<String> lstObjectRead = new List<string>();
                 List<String> lstLastRead = new List<string>();
 
-                int objectNumber = 0;
                 if (results.HasRows)
                 {    
                     while (results.Read())
@@ -201,10 +200,9 @@ namespace SyncDB.core
                             {
                                 // "Last read at" is stamped only after SyncInstance returns true.
                                 // A badly configured element therefore stays unstamped and is
-                                // retried on its next matching hour.
+                                // retried on the next pass.
                                 SetExecutionTime(lstObjectsids[i], now, dbm);
                                 cm.logger.log("INFO", "ExecuteInstancesToSync. Send items for Database Sync element with guid: " + lstObjectsids[i], 0);
-                                objectNumber++;
                             }
                             else {
                                 cm.logger.log("INFO", "there are not elements with valid syncronize values. Waiting for valid items", 0);
