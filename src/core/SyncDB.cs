@@ -591,18 +591,18 @@ namespace SyncDB.core
                             string suffix = attributeParams[i][5];
                             string elementAttribute = attributeParams[i][6];
                             string primaryKey = attributeParams[i][7];
-                            string algetActiveonOther = attributeParams[i][8];
+                            string columnName = attributeParams[i][8];
                             string primaryKeyOperator = attributeParams[i][9];
-                            string activeonOther = null;
+                            string attributeValue = null;
 
                             //Evitar que falle si se produce un Null Pointer.
-                            if(!results.IsDBNull(results.GetOrdinal(algetActiveonOther)))
-                                activeonOther = prefix + results.GetValue(results.GetOrdinal(algetActiveonOther)).ToString() + suffix;
+                            if(!results.IsDBNull(results.GetOrdinal(columnName)))
+                                attributeValue = prefix + results.GetValue(results.GetOrdinal(columnName)).ToString() + suffix;
 
 
                             if (elementAttribute == "Name")
                             {
-                                element.Name = activeonOther;
+                                element.Name = attributeValue;
                                 element.AttributesToSync.Add(elementAttribute);
                                 if (primaryKey == "True")
                                 {
@@ -615,7 +615,7 @@ namespace SyncDB.core
                             {
                                 if (elementAttribute == "Alias")
                                 {
-                                    element.Alias = activeonOther;
+                                    element.Alias = attributeValue;
                                     element.AttributesToSync.Add(elementAttribute);
                                     if (primaryKey == "True")
                                     {
@@ -627,42 +627,42 @@ namespace SyncDB.core
                                 {
                                     if (elementAttribute == "Author")
                                     {
-                                        element.Author = activeonOther;
+                                        element.Author = attributeValue;
                                         element.AttributesToSync.Add(elementAttribute);
                                     }
                                     else
                                     {
                                         if (elementAttribute == "Notes")
                                         {
-                                            element.Notes = activeonOther;
+                                            element.Notes = attributeValue;
                                             element.AttributesToSync.Add(elementAttribute);
                                         }
                                         else
                                         {
                                             if (elementAttribute == "Version")
                                             {
-                                                element.Version = activeonOther;
+                                                element.Version = attributeValue;
                                                 element.AttributesToSync.Add(elementAttribute);
                                             }
                                             else
                                             {
                                                 if (elementAttribute == "Status")
                                                 {
-                                                    element.Status = activeonOther;
+                                                    element.Status = attributeValue;
                                                     element.AttributesToSync.Add(elementAttribute);
                                                 }
                                                 else
                                                 {
                                                     if (elementAttribute == "Phase")
                                                     {
-                                                        element.Phase = activeonOther;
+                                                        element.Phase = attributeValue;
                                                         element.AttributesToSync.Add(elementAttribute);
                                                     }
                                                     else
                                                     {
                                                         if (elementAttribute == "Keywords")
                                                         {
-                                                            element.Keywords = activeonOther;
+                                                            element.Keywords = attributeValue;
                                                             element.AttributesToSync.Add(elementAttribute);
                                                         }
                                                     }
@@ -678,7 +678,7 @@ namespace SyncDB.core
                             // rows.
                             if (int.Parse(hierarchicalFolderAtLevel) > 0)
                             {
-                                dictPackage.Add(hierarchicalFolderAtLevel, activeonOther);
+                                dictPackage.Add(hierarchicalFolderAtLevel, attributeValue);
                             }
                          }
 
@@ -697,12 +697,12 @@ namespace SyncDB.core
                             string primaryKey = tagValueParams[j][8];
                             string storeInNotes = tagValueParams[j][9];
                             string tag = tagValueParams[j][10];
-                            string getActiveonOther2 = tagValueParams[j][11];
+                            string columnName = tagValueParams[j][11];
                             string primaryKeyOperator = tagValueParams[j][12];
-                            string activeonOther2 = null;
+                            string columnValue = null;
 
-                            if(!results.IsDBNull(results.GetOrdinal(getActiveonOther2)))
-                                activeonOther2 = results.GetValue(results.GetOrdinal(getActiveonOther2)).ToString();
+                            if(!results.IsDBNull(results.GetOrdinal(columnName)))
+                                columnValue = results.GetValue(results.GetOrdinal(columnName)).ToString();
 
                             TagValue tag_value = new TagValue();
 
@@ -711,13 +711,13 @@ namespace SyncDB.core
                             // value without the source separator gets no tag text at all.
                             if (dataType == "String" && decimalSeparator1 != "" && dateFormat1 == "")
                             {
-                                if (activeonOther2 != null)
+                                if (columnValue != null)
                                 {
-                                    if (activeonOther2.Contains(decimalSeparator1))
+                                    if (columnValue.Contains(decimalSeparator1))
                                     {
                                         if (storeInNotes == "True")
                                         {
-                                            tag_value.Notes = prefix + activeonOther2.Replace(decimalSeparator1, decimalSeparator2) + suffix;
+                                            tag_value.Notes = prefix + columnValue.Replace(decimalSeparator1, decimalSeparator2) + suffix;
                                             if (primaryKey == "True")
                                             {
                                                 // A value stored in notes is never used as a key. A
@@ -727,7 +727,7 @@ namespace SyncDB.core
                                         }
                                         else
                                         {
-                                            tag_value.Value = prefix + activeonOther2.Replace(decimalSeparator1, decimalSeparator2) + suffix;
+                                            tag_value.Value = prefix + columnValue.Replace(decimalSeparator1, decimalSeparator2) + suffix;
                                             if (primaryKey == "True")
                                             {
                                                 element.TagValuesKey.Add(tag);
@@ -742,7 +742,7 @@ namespace SyncDB.core
                                 }
                                 else
                                 {
-                                    cm.logger.log("ERROR", "CreateElements: The response is NULL for : " + getActiveonOther2 + " decimal separator did not change", 0);
+                                    cm.logger.log("ERROR", "CreateElements: The response is NULL for : " + columnName + " decimal separator did not change", 0);
                                 }
                             }
                             else
@@ -751,12 +751,12 @@ namespace SyncDB.core
                                 {
                                     try
                                     {
-                                        if (activeonOther2 != null)
+                                        if (columnValue != null)
                                         {
                                             // DateTime.Parse uses the current culture, so the
                                             // database text must be readable there. The result is
                                             // re-emitted in the output date format.
-                                            DateTime x = DateTime.Parse(activeonOther2);
+                                            DateTime x = DateTime.Parse(columnValue);
                                             if (storeInNotes == "True")
                                             {
                                                 tag_value.Notes = prefix + x.ToString(dateFormat2) + suffix;
@@ -777,13 +777,13 @@ namespace SyncDB.core
                                         }
                                         else
                                         {
-                                            cm.logger.log("ERROR", "CreateElements: The response is NULL for : " + getActiveonOther2 + " decimal separator did not change", 0);
+                                            cm.logger.log("ERROR", "CreateElements: The response is NULL for : " + columnName + " decimal separator did not change", 0);
                                         }
                                                 
                                     }
                                     catch
                                     {
-                                        cm.logger.log("ERROR", "CreateElements: date: " + activeonOther2 + ".Type string, does not have a correct format", 0);
+                                        cm.logger.log("ERROR", "CreateElements: date: " + columnValue + ".Type string, does not have a correct format", 0);
                                     }
                                 }
                                 else
@@ -795,9 +795,9 @@ namespace SyncDB.core
                                     {
                                         try
                                         {
-                                            if (activeonOther2 != null)
+                                            if (columnValue != null)
                                             {
-                                                DateTime x = DateTime.Parse(activeonOther2);
+                                                DateTime x = DateTime.Parse(columnValue);
                                                 if (storeInNotes == "True")
                                                 {
                                                     tag_value.Notes = prefix + x.ToString(dateFormat2) + suffix;
@@ -819,7 +819,7 @@ namespace SyncDB.core
                                             }
                                             else
                                             {
-                                                cm.logger.log("ERROR", "CreateElements: The response is NULL for : " + getActiveonOther2 + " datetime did not change", 0);
+                                                cm.logger.log("ERROR", "CreateElements: The response is NULL for : " + columnName + " datetime did not change", 0);
                                             }
 
                                         }
@@ -832,7 +832,7 @@ namespace SyncDB.core
                                     {
                                         if (storeInNotes == "True")
                                         {
-                                            tag_value.Notes = prefix + activeonOther2 + suffix;
+                                            tag_value.Notes = prefix + columnValue + suffix;
                                             if (primaryKey == "True")
                                             {
                                                 cm.logger.log("ERROR", "CreateElements: primary key can not be true", 0);
@@ -847,8 +847,8 @@ namespace SyncDB.core
                                                 element.TagValuesKey.Add(tag);
                                                 element.TagValuesKeyOperator.Add("LIKE".Equals(primaryKeyOperator) ? "LIKE" : "=");
                                             }
-                                            if (activeonOther2 != null)
-                                                tag_value.Value = prefix + activeonOther2 + suffix;
+                                            if (columnValue != null)
+                                                tag_value.Value = prefix + columnValue + suffix;
                                         }
                                     }
                                 }
@@ -862,7 +862,7 @@ namespace SyncDB.core
 
                             if (int.Parse(hierarchicalFolderAtLevel) > 0)
                             {
-                                dictPackage.Add(hierarchicalFolderAtLevel, activeonOther2);
+                                dictPackage.Add(hierarchicalFolderAtLevel, columnValue);
                             }
                         }
                         // When a timestamp tag name is configured, each element also gets the
