@@ -358,19 +358,19 @@ namespace SyncDB.core
                     // The first list holds the tags of the Column object and the second the tags
                     // of the Attribute object. Formats come from the column and mapping settings
                     // from the attribute.
-                    Dictionary<String, String> attributesList1 = getObjectTagValues(Object_IDC, dbm);
-                    Dictionary<String, String> attributesList2 = getObjectTagValues(Object_IDA, dbm);
+                    Dictionary<String, String> columnProperties = getObjectTagValues(Object_IDC, dbm);
+                    Dictionary<String, String> attributeProperties = getObjectTagValues(Object_IDA, dbm);
 
                     parameters = new List<String>();
-                    string dataType = attributesList1["Data type"];
-                    string dateFormat = attributesList1["Date format"];
-                    string decimalSeparator = attributesList1["Decimal separator"];
-                    string hierarchicalFolderAtLevel = attributesList2["Defines hierarchical folder at level"];
-                    string prefix = attributesList2["Prefix"];
-                    string suffix = attributesList2["Suffix"];
-                    string elementAttribute = attributesList2["Element attribute"];
-                    string primaryKey = attributesList2["Is primary key"];
-                    string primaryKeyOperator = attributesList2["Compare primary key with"];
+                    string dataType = columnProperties["Data type"];
+                    string dateFormat = columnProperties["Date format"];
+                    string decimalSeparator = columnProperties["Decimal separator"];
+                    string hierarchicalFolderAtLevel = attributeProperties["Defines hierarchical folder at level"];
+                    string prefix = attributeProperties["Prefix"];
+                    string suffix = attributeProperties["Suffix"];
+                    string elementAttribute = attributeProperties["Element attribute"];
+                    string primaryKey = attributeProperties["Is primary key"];
+                    string primaryKeyOperator = attributeProperties["Compare primary key with"];
                     // Missing settings default to no folder ("0"), operator "=" and not a key.
                     // Without these defaults, int.Parse and the string comparisons in
                     // CreateElements would see null.
@@ -416,26 +416,26 @@ namespace SyncDB.core
                 while (dataResults.Read()) {
                     string nameTag = dataResults.IsDBNull(0) ? null : dataResults.GetString(0);
                     string nameCol = dataResults.IsDBNull(1) ? null : dataResults.GetString(1);
-                    int Object_ID_C = dataResults.GetInt32(2);
-                    int Object_ID_A = dataResults.GetInt32(3);
-                    // Object_ID_C holds the Tag Value object's id (the query's third column) and
-                    // Object_ID_A holds the Column object's id. So attributesList2 gives the
-                    // source formats and attributesList1 gives the output settings.
-                    Dictionary<String, String> attributesList1 = getObjectTagValues(Object_ID_C, dbm);
-                    Dictionary<String, String> attributesList2 = getObjectTagValues(Object_ID_A, dbm);
+                    int tagValueObjectID = dataResults.GetInt32(2);
+                    int columnObjectID = dataResults.GetInt32(3);
+                    // The query's third column is the Tag Value object's id and its fourth the Column
+                    // object's id. The column gives the source formats and the tag value the output
+                    // settings.
+                    Dictionary<String, String> tagValueProperties = getObjectTagValues(tagValueObjectID, dbm);
+                    Dictionary<String, String> columnProperties = getObjectTagValues(columnObjectID, dbm);
 
                     parameters = new List<String>();
-                    string dataType = attributesList2["Data type"];
-                    string dateFormat =attributesList2["Date format"];
-                    string decimalSeparator = attributesList2["Decimal separator"];
-                    string prefix = attributesList1["Prefix"];
-                    string suffix = attributesList1["Suffix"];
-                    string dateFormat2 = attributesList1["Date format"];
-                    string decimalSeparator2 = attributesList1["Decimal separator"];
-                    string hierarchicalFolderAtLevel = attributesList1["Defines hierarchical folder at level"];
-                    string primaryKey = attributesList1["Is primary key"];
-                    string storeInNotes = attributesList1["Store in notes"];
-                    string primaryKeyOperator = attributesList1["Compare primary key with"];
+                    string dataType = columnProperties["Data type"];
+                    string dateFormat =columnProperties["Date format"];
+                    string decimalSeparator = columnProperties["Decimal separator"];
+                    string prefix = tagValueProperties["Prefix"];
+                    string suffix = tagValueProperties["Suffix"];
+                    string dateFormat2 = tagValueProperties["Date format"];
+                    string decimalSeparator2 = tagValueProperties["Decimal separator"];
+                    string hierarchicalFolderAtLevel = tagValueProperties["Defines hierarchical folder at level"];
+                    string primaryKey = tagValueProperties["Is primary key"];
+                    string storeInNotes = tagValueProperties["Store in notes"];
+                    string primaryKeyOperator = tagValueProperties["Compare primary key with"];
                     hierarchicalFolderAtLevel = String.IsNullOrEmpty(hierarchicalFolderAtLevel) ? "0" : hierarchicalFolderAtLevel;
                     primaryKeyOperator = String.IsNullOrEmpty(primaryKeyOperator) ? "=" : primaryKeyOperator;
                     primaryKey = (String.IsNullOrEmpty(primaryKey)) ? "False" : primaryKey;
