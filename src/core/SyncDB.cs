@@ -328,11 +328,11 @@ namespace SyncDB.core
         {
             string strDate = executeDate.ToString(cm.DEFAULT_TIMESTAMP_FORMAT);
             cm.logger.log("DEBUG", "start SetExecutionTime", 0);
-            SqlConnection conMySql = dbm.GetDatabaseConnection(cm.DB_SQL_ENGINE, cm.DB_CONNECTION_STRING);
+            SqlConnection connection = dbm.GetDatabaseConnection(cm.DB_SQL_ENGINE, cm.DB_CONNECTION_STRING);
             // Quotes in the date and guid are doubled before they go inside the SQL literals.
             string query = "UPDATE t_objectproperties SET t_objectproperties.Value = '" + EscapeLiteral(strDate) + "' FROM t_objectproperties, t_object WHERE t_object.ea_guid ='" + EscapeLiteral(ea_guid) + "' AND t_objectproperties.Property = 'Last read at' AND t_object.Object_ID = t_objectproperties.Object_ID";
-            dbm.ExecuteUpdate(conMySql, query);
-            dbm.CloseConnection(conMySql);
+            dbm.ExecuteUpdate(connection, query);
+            dbm.CloseConnection(connection);
             cm.logger.log("DEBUG", "SetExecutionTime set new Last read at: " + executeDate.ToString() + " to element:" + ea_guid, 0);
         }
 
@@ -477,7 +477,7 @@ namespace SyncDB.core
             string query = "SELECT o.ea_guid,o.Object_ID,o.name FROM t_object o,t_objectproperties tv1 WHERE tv1.Object_ID = o.Object_ID AND o.ea_guid = '" + EscapeLiteral(ea_guid) + "' AND o.Stereotype = 'Database Sync' AND tv1.Property = 'Is active' AND tv1.Value = 'True'";
             SqlDataReader results = dbm.ExecuteQuery(con, query);
             cm.logger.log("DEBUG", "GetMainItemAttributes: open datareader", 0);
-            Dictionary<string, string> atributesList = new Dictionary<string, string>();
+            Dictionary<string, string> mainAttributes = new Dictionary<string, string>();
 
             if (results.HasRows)
             {
@@ -487,25 +487,25 @@ namespace SyncDB.core
                     string name = results.IsDBNull(2) ? null : results.GetString(2);
                     Dictionary<String, String> attributesList = getObjectTagValues(ObjectID, dbm);
 
-                    atributesList.Add("ea_guid", ea_guid);
-                    atributesList.Add("sync_every", attributesList["Synchronize every"]);
-                    atributesList.Add("sync_units", attributesList["Synchronize units"]);
-                    atributesList.Add("read_data_after", attributesList["Read data only after"]);
-                    atributesList.Add("last_read", attributesList["Last read at"]);
-                    atributesList.Add("main_package", attributesList["Main package"]);
-                    atributesList.Add("sync_timestamp", attributesList["Sync timestamp tag"]);
-                    atributesList.Add("conn_str_name", attributesList["Connection string name"]);
-                    atributesList.Add("sql_engine", attributesList["SQL engine"]);
-                    atributesList.Add("sql_query", attributesList["SQL query"]);
-                    atributesList.Add("object_type", attributesList["Object Type"]);
-                    atributesList.Add("stereotype", attributesList["Stereotype"]);
-                    atributesList.Add("nameObj", name);
+                    mainAttributes.Add("ea_guid", ea_guid);
+                    mainAttributes.Add("sync_every", attributesList["Synchronize every"]);
+                    mainAttributes.Add("sync_units", attributesList["Synchronize units"]);
+                    mainAttributes.Add("read_data_after", attributesList["Read data only after"]);
+                    mainAttributes.Add("last_read", attributesList["Last read at"]);
+                    mainAttributes.Add("main_package", attributesList["Main package"]);
+                    mainAttributes.Add("sync_timestamp", attributesList["Sync timestamp tag"]);
+                    mainAttributes.Add("conn_str_name", attributesList["Connection string name"]);
+                    mainAttributes.Add("sql_engine", attributesList["SQL engine"]);
+                    mainAttributes.Add("sql_query", attributesList["SQL query"]);
+                    mainAttributes.Add("object_type", attributesList["Object Type"]);
+                    mainAttributes.Add("stereotype", attributesList["Stereotype"]);
+                    mainAttributes.Add("nameObj", name);
                 }
             }
 
             results.Close();
             cm.logger.log("DEBUG", "GetMainItemAttributes: close datareader", 0);
-            return atributesList;
+            return mainAttributes;
         }
 
         /// <summary>
@@ -526,12 +526,10 @@ namespace SyncDB.core
                     string connectionString = cm.CONNECTIONS[attributesList["conn_str_name"]];
                     string query = Escape(attributesList["sql_query"]);
 
-                    SqlConnection conMySql = dbm.GetDatabaseConnection(engine, connectionString);
+                    SqlConnection remoteConnection = dbm.GetDatabaseConnection(engine, connectionString);
                     cm.logger.log("DEBUG", "Database " + engine + " configured successfully", 0);
 
-                    SqlDataReader exResults = dbm.ExecuteQuery(conMySql, query, CommandBehavior.CloseConnection);
-
-                    return exResults;
+                    return dbm.ExecuteQuery(remoteConnection, query, CommandBehavior.CloseConnection);
                 }
                 else
                 {
