@@ -54,11 +54,6 @@ namespace SyncDB.core
                 cm.logger.log("INFO", "ReaderSyncConfiguration - Rabbit Received", 0);
                 var body = msj.Body.ToArray();
                 string msg = Encoding.UTF8.GetString(body);
-                DateTime now = DateTime.Now;
-                // Truncated to the start of the hour, so 14:37 becomes 14:00. The resulting
-                // timestampHour is not used further down in this handler.
-                DateTime nowT = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0);
-                string timestampHour = nowT.ToString(cm.DEFAULT_TIMESTAMP_FORMAT);
 
                 try {
                     SyncConfiguration sc = JsonConvert.DeserializeObject<SyncConfiguration>(msg);
