@@ -138,9 +138,9 @@ namespace SyncDB.core
                     string[] readerParts = lstObjectRead[i].Split(':');
                     // Builds today's date at the "Read data only after" time. For "7:30" it gives
                     // today at 07:30.
-                    DateTime reader = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day);
-                    reader = reader.AddHours(double.Parse(readerParts[0]));
-                    reader = reader.AddMinutes(double.Parse(readerParts[1]));
+                    DateTime readAfter = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day);
+                    readAfter = readAfter.AddHours(double.Parse(readerParts[0]));
+                    readAfter = readAfter.AddMinutes(double.Parse(readerParts[1]));
                     DateTime result = new DateTime();
 
                     // An empty "Last read at" marks an element that has never run. In that case
@@ -189,7 +189,7 @@ namespace SyncDB.core
                     // element that has never run also fires during the hour of its "Read data
                     // only after" time. For example, with a last read at 10:00 and 3 Hours, it
                     // fires in the 13:00 hour or the first pass after it.
-                    if ((reader <= now && result <= now) || (lstLastRead[i] == "" && reader.Hour == now.Hour))
+                    if ((readAfter <= now && result <= now) || (lstLastRead[i] == "" && readAfter.Hour == now.Hour))
                         {
                             if (SyncInstance(lstObjectsids[i], dbm))
                             {
@@ -556,8 +556,8 @@ namespace SyncDB.core
                 element.Stereotype = mainAttributes["stereotype"];
                 element.PackageGUID = mainAttributes["main_package"];
                 int rowNumber = 0;
-                int packageNumber = 0;
-                int packCount = 1;
+                int rowsInFile = 0;
+                int fileNumber = 1;
 
                 if (results.HasRows)
                 {
@@ -883,23 +883,23 @@ namespace SyncDB.core
                         }
                         if(cm.OPERATION_MODE == "CSV")
                         {
-                            string completeCSVPath = csvm.CSVPath(mainAttributes, packCount);
+                            string completeCSVPath = csvm.CSVPath(mainAttributes, fileNumber);
                             
                             // A new file and header row are written whenever the counter is zero,
                             // which means at the start and after each rollover.
-                            if (packageNumber == 0)
+                            if (rowsInFile == 0)
                             {
                                 csvm.MakeFlatFile(completeCSVPath);
                                 csvm.WriteCSVTitles(element, completeCSVPath, ";");
                             }
                             csvm.WriteInFlatFile(element, completeCSVPath, ";");
-                            packageNumber++;                          
+                            rowsInFile++;                          
                             // The counter resets after it passes 2000, so each CSV file holds 2001
-                            // rows before packCount moves to the next file name.
-                            if (packageNumber > 2000)
+                            // rows before fileNumber moves to the next file name.
+                            if (rowsInFile > 2000)
                             {
-                                packageNumber = 0;
-                                packCount++;
+                                rowsInFile = 0;
+                                fileNumber++;
                             }                          
                         }
                         else {
