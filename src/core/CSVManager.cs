@@ -181,22 +181,22 @@ namespace SyncDB.core
         /// <returns>the parts split at ':'; the last entry holds the stereotype</returns>
         private string[] GetProfileAndStereotype(string profileStereotype)
         {
-            string[] packageProfileAndStereotyoe = new string[3];
+            string[] packageProfileAndStereotype = new string[3];
 
 
             if (!string.IsNullOrEmpty(profileStereotype))
             {
 				if (profileStereotype.Contains("::"))
 				{
-					packageProfileAndStereotyoe = profileStereotype.Split(':');
+					packageProfileAndStereotype = profileStereotype.Split(':');
 				}
 				else
 				{
-					packageProfileAndStereotyoe[2] = profileStereotype;
+					packageProfileAndStereotype[2] = profileStereotype;
 				}
             }
 
-            return packageProfileAndStereotyoe;
+            return packageProfileAndStereotype;
         }
     }
 }

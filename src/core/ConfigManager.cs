@@ -83,18 +83,18 @@ namespace SyncDB.core
         /// A failure on any line ends reading of the rest of that file. The values read so far are
         /// kept.
         /// </summary>
-        private void OpenFile(string file, bool select)
+        private void OpenFile(string file, bool isConfigFile)
         {
             try
             {
                 string line;
-                using (StreamReader srConfigFile = new StreamReader(@file))
+                using (StreamReader srConfigFile = new StreamReader(file))
                 {
                     line = srConfigFile.ReadLine();
                     while (line != null)
                     {
                         line = line.Trim();
-                        ProcessLine(line, select);
+                        ProcessLine(line, isConfigFile);
                         line = srConfigFile.ReadLine();
                     }
                     srConfigFile.Close();
@@ -117,7 +117,7 @@ namespace SyncDB.core
         /// Blank lines and lines starting with '#' are skipped. Other lines must contain '=', or
         /// the index access throws.
         /// </summary>
-        private void ProcessLine(string line, bool select)
+        private void ProcessLine(string line, bool isConfigFile)
         {
             string key = null, value = null;
             if (!line.Equals("") && !line.StartsWith("#"))
@@ -129,7 +129,7 @@ namespace SyncDB.core
                 value = substrings[1];
                 key = key.Trim();
                 value = value.Trim();
-                if (select)
+                if (isConfigFile)
                 {
                     switch (key)
                     {

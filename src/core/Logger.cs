@@ -17,7 +17,7 @@ namespace SyncDB.core
             this.DELETE_OLDER_THAN_DAYS = DELETE_OLDER_THAN_DAYS;
             this.VERSION = VERSION;
             this.LOGGER_LEVEL = LOGGER_LEVEL;
-            MessageLoggerlevel();
+            CheckLoggerLevel();
 
         }
 
@@ -68,7 +68,7 @@ namespace SyncDB.core
 
         }
 
-        private void MessageLoggerlevel() {
+        private void CheckLoggerLevel() {
             var path = logFolder + "log-" + DateTime.Now.ToString("yyyy-MM-dd") + ".log";
             // An unrecognised level is written once at startup regardless of level, since log()
             // would otherwise suppress it.
