@@ -42,50 +42,50 @@ namespace SyncDB
 
         private void CopyConfigFilesFromRootToApp()
         {
-            string srcPath1 = InstallationRootPath() + this.keyName;
-            string srcPath2 = InstallationRootPath() + this.configName;
-            string srcPath3 = InstallationRootPath() + this.connectionName;
-            if (File.Exists(srcPath2))
+            string rootKeyPath = InstallationRootPath() + this.keyName;
+            string rootConfigPath = InstallationRootPath() + this.configName;
+            string rootConnectionPath = InstallationRootPath() + this.connectionName;
+            if (File.Exists(rootConfigPath))
             {
                 string destPath = InstallationPath() + this.configName;
-                ConfigManager.CopyData(srcPath2, destPath);
-                File.Delete(srcPath2);
+                ConfigManager.CopyData(rootConfigPath, destPath);
+                File.Delete(rootConfigPath);
             }
 
-            if (File.Exists(srcPath3))
+            if (File.Exists(rootConnectionPath))
             {
                 string destPath = InstallationPath() + this.connectionName;
-                File.Copy(srcPath3, destPath, true);
-                File.Delete(srcPath3);
+                File.Copy(rootConnectionPath, destPath, true);
+                File.Delete(rootConnectionPath);
             }
-            if (File.Exists(srcPath1))
+            if (File.Exists(rootKeyPath))
             {
                 string destPath = InstallationPath() + this.keyName;
-                File.Copy(srcPath1, destPath, true);
-                File.Delete(srcPath1);
+                File.Copy(rootKeyPath, destPath, true);
+                File.Delete(rootKeyPath);
             }
         }
 
         private void CopyConfigFilesFromAppToRoot()
         {
-            string srcPath1 = InstallationRootPath() + this.keyName;
-            string destPath1 = InstallationPath() + this.keyName;
-            string srcPath2 = InstallationRootPath() + this.configName;
-            string destPath2 = InstallationPath() + this.configName;
-            string srcPath3 = InstallationRootPath() + this.connectionName;
-            string destPath3 = InstallationPath() + this.connectionName;
+            string rootKeyPath = InstallationRootPath() + this.keyName;
+            string appKeyPath = InstallationPath() + this.keyName;
+            string rootConfigPath = InstallationRootPath() + this.configName;
+            string appConfigPath = InstallationPath() + this.configName;
+            string rootConnectionPath = InstallationRootPath() + this.connectionName;
+            string appConnectionPath = InstallationPath() + this.connectionName;
 
-            if (File.Exists(destPath2))
+            if (File.Exists(appConfigPath))
             {
-                File.Copy(destPath2, srcPath2, true);
+                File.Copy(appConfigPath, rootConfigPath, true);
             }
-            if (File.Exists(destPath3))
+            if (File.Exists(appConnectionPath))
             {
-                File.Copy(destPath3, srcPath3, true);
+                File.Copy(appConnectionPath, rootConnectionPath, true);
             }
-            if (File.Exists(destPath1))
+            if (File.Exists(appKeyPath))
             {
-                File.Copy(destPath1, srcPath1, true);
+                File.Copy(appKeyPath, rootKeyPath, true);
             }
         }
 
