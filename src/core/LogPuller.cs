@@ -22,17 +22,16 @@ namespace SyncDB.core
 
             cm.logger.log("DEBUG", "Start LogPullerModuleMain", 0);
             string ProductName = modelElement.ProductName;
-            int ObjectID = modelElement.ObjectID;
             string zipFileName = ProductName + "Logs.zip";
             string zipToProcessPath = cm.INSTALLATION_PATH + "\\logs";
-            string destinationZipDir = cm.INSTALLATION_PATH + "\\tmp\\" + zipFileName;
+            string destinationZipPath = cm.INSTALLATION_PATH + "\\tmp\\" + zipFileName;
 
             // The zip is sent as an uppercase hex string with no dashes, so a 3-byte zip becomes
             // "504B03". If zipping fails, its exception leaves here and nothing is sent.
-            string zipBinContent = BitConverter.ToString(ZipPreparationDB(zipToProcessPath, destinationZipDir)).Replace("-", "");
+            string zipBinContent = BitConverter.ToString(ZipPreparationDB(zipToProcessPath, destinationZipPath)).Replace("-", "");
 
 
-            var logPullerModel = new LogPullerModel { ElementObjID = ObjectID, ModuleName = ProductName, BinContent = zipBinContent };
+            var logPullerModel = new LogPullerModel { ElementObjID = modelElement.ObjectID, ModuleName = ProductName, BinContent = zipBinContent };
 
             var logPullerModelSerialized = JsonConvert.SerializeObject(logPullerModel);
 

@@ -425,8 +425,8 @@ namespace SyncDB.core
                     string decimalSeparator = columnProperties["Decimal separator"];
                     string prefix = tagValueProperties["Prefix"];
                     string suffix = tagValueProperties["Suffix"];
-                    string dateFormat2 = tagValueProperties["Date format"];
-                    string decimalSeparator2 = tagValueProperties["Decimal separator"];
+                    string outputDateFormat = tagValueProperties["Date format"];
+                    string outputDecimalSeparator = tagValueProperties["Decimal separator"];
                     string hierarchicalFolderAtLevel = tagValueProperties["Defines hierarchical folder at level"];
                     string primaryKey = tagValueProperties["Is primary key"];
                     string storeInNotes = tagValueProperties["Store in notes"];
@@ -443,8 +443,8 @@ namespace SyncDB.core
                     parameters.Add(decimalSeparator);
                     parameters.Add(prefix);
                     parameters.Add(suffix);
-                    parameters.Add(dateFormat2);
-                    parameters.Add(decimalSeparator2);
+                    parameters.Add(outputDateFormat);
+                    parameters.Add(outputDecimalSeparator);
                     parameters.Add(hierarchicalFolderAtLevel);
                     parameters.Add(primaryKey);
                     parameters.Add(storeInNotes);
@@ -680,12 +680,12 @@ namespace SyncDB.core
                         {
                            
                             string dataType = tagValueParams[j][0];
-                            string dateFormat1 = tagValueParams[j][1];
-                            string decimalSeparator1 = tagValueParams[j][2];
+                            string dateFormat = tagValueParams[j][1];
+                            string decimalSeparator = tagValueParams[j][2];
                             string prefix = tagValueParams[j][3];
                             string suffix = tagValueParams[j][4];
-                            string dateFormat2 = tagValueParams[j][5];
-                            string decimalSeparator2 = tagValueParams[j][6];
+                            string outputDateFormat = tagValueParams[j][5];
+                            string outputDecimalSeparator = tagValueParams[j][6];
                             string hierarchicalFolderAtLevel = tagValueParams[j][7];
                             string primaryKey = tagValueParams[j][8];
                             string storeInNotes = tagValueParams[j][9];
@@ -702,15 +702,15 @@ namespace SyncDB.core
                             // A string column with a decimal separator and no date format has its
                             // separator swapped. For example, "3,5" with "," to "." gives "3.5". A
                             // value without the source separator gets no tag text at all.
-                            if (dataType == "String" && decimalSeparator1 != "" && dateFormat1 == "")
+                            if (dataType == "String" && decimalSeparator != "" && dateFormat == "")
                             {
                                 if (columnValue != null)
                                 {
-                                    if (columnValue.Contains(decimalSeparator1))
+                                    if (columnValue.Contains(decimalSeparator))
                                     {
                                         if (storeInNotes == "True")
                                         {
-                                            tag_value.Notes = prefix + columnValue.Replace(decimalSeparator1, decimalSeparator2) + suffix;
+                                            tag_value.Notes = prefix + columnValue.Replace(decimalSeparator, outputDecimalSeparator) + suffix;
                                             if (primaryKey == "True")
                                             {
                                                 // A value stored in notes is never used as a key. A
@@ -720,7 +720,7 @@ namespace SyncDB.core
                                         }
                                         else
                                         {
-                                            tag_value.Value = prefix + columnValue.Replace(decimalSeparator1, decimalSeparator2) + suffix;
+                                            tag_value.Value = prefix + columnValue.Replace(decimalSeparator, outputDecimalSeparator) + suffix;
                                             if (primaryKey == "True")
                                             {
                                                 element.TagValuesKey.Add(tag);
@@ -740,7 +740,7 @@ namespace SyncDB.core
                             }
                             else
                             {
-                                if (dataType == "String" && decimalSeparator1 == "" && dateFormat1 != "")
+                                if (dataType == "String" && decimalSeparator == "" && dateFormat != "")
                                 {
                                     try
                                     {
@@ -752,7 +752,7 @@ namespace SyncDB.core
                                             DateTime x = DateTime.Parse(columnValue);
                                             if (storeInNotes == "True")
                                             {
-                                                tag_value.Notes = prefix + x.ToString(dateFormat2) + suffix;
+                                                tag_value.Notes = prefix + x.ToString(outputDateFormat) + suffix;
                                                 if (primaryKey == "True")
                                                 {
                                                     cm.logger.log("ERROR", "CreateElements: primary key can not be true", 0);
@@ -760,7 +760,7 @@ namespace SyncDB.core
                                             }
                                             else
                                             {
-                                                tag_value.Value = prefix + x.ToString(dateFormat2) + suffix;
+                                                tag_value.Value = prefix + x.ToString(outputDateFormat) + suffix;
                                                 if (primaryKey == "True")
                                                 {
                                                     element.TagValuesKey.Add(tag);
@@ -793,7 +793,7 @@ namespace SyncDB.core
                                                 DateTime x = DateTime.Parse(columnValue);
                                                 if (storeInNotes == "True")
                                                 {
-                                                    tag_value.Notes = prefix + x.ToString(dateFormat2) + suffix;
+                                                    tag_value.Notes = prefix + x.ToString(outputDateFormat) + suffix;
                                                     if (primaryKey == "True")
                                                     {
                                                         cm.logger.log("ERROR", "CreateElements: primary key can not be true", 0);
@@ -801,7 +801,7 @@ namespace SyncDB.core
                                                 }
                                                 else
                                                 {
-                                                    tag_value.Value = prefix + x.ToString(dateFormat2) + suffix;
+                                                    tag_value.Value = prefix + x.ToString(outputDateFormat) + suffix;
                                                     if (primaryKey == "True")
                                                     {
                                                         element.TagValuesKey.Add(tag);
